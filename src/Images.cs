@@ -967,9 +967,11 @@ namespace Lanrevo.Image.Webp
         internal static Stream DownloadImage(string imageUrl)
         {
             WebClient wc = new WebClient();
-            // OpenRead returns the live response stream, and the caller must read it to
-            // completion. Network, DNS and HTTP errors surface here as WebClient exceptions.
-            var stream = wc.OpenRead(imageUrl);
+            // The whole response is read here, so its connection is released: a response stream
+            // left open holds one of the few connections allowed per host, and later downloads
+            // wait on it until they time out. Network, DNS and HTTP errors surface here as
+            // WebClient exceptions.
+            var stream = new MemoryStream(wc.DownloadData(imageUrl));
             return stream;
         }
 
