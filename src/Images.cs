@@ -113,6 +113,7 @@ namespace Lanrevo.Image.Webp
                         // The resized WebP is always re-encoded at quality 75, and the caller
                         // cannot change it in this method.
                         webp.Save(bmp, destPath, 75);
+                        bmp.Dispose();
                     }
                     return true;
                 }
@@ -150,6 +151,7 @@ namespace Lanrevo.Image.Webp
                         // The thumbnail calls below take WebP-encoded bytes, so the decoded source
                         // is turned into lossless WebP first.
                         var bmp01 = webp.EncodeLossless(bmp0);
+                        bmp0.Dispose();
                         if (compress)
                         {
                             bmp0 = webp.GetThumbnailFast(bmp01, width, height);
@@ -161,6 +163,7 @@ namespace Lanrevo.Image.Webp
                         // The scaled bitmap is written through System.Drawing, so the output
                         // really is a JPEG, not WebP bytes under a .jpg name.
                         bmp0.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        bmp0.Dispose();
                     }
                     return true;
                 }
@@ -196,6 +199,7 @@ namespace Lanrevo.Image.Webp
                         // System.Drawing, encode losslessly to WebP so it can be scaled, then save
                         // as PNG.
                         var bmp01 = webp.EncodeLossless(bmp0);
+                        bmp0.Dispose();
                         if (compress)
                         {
                             bmp0 = webp.GetThumbnailFast(bmp01, width, height);
@@ -205,6 +209,7 @@ namespace Lanrevo.Image.Webp
                             bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
                         }
                         bmp0.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
+                        bmp0.Dispose();
                     }
                     return true;
                 }
@@ -238,8 +243,8 @@ namespace Lanrevo.Image.Webp
                     quality = 100;
                 }
                 using (var webp = new WebP())
+                using (Bitmap bmp0 = new Bitmap(sourcePath))
                 {
-                    Bitmap bmp0 = new Bitmap(sourcePath);
                     webp.Save(bmp0, destPath, quality);
                 }
                 return true;
@@ -279,8 +284,10 @@ namespace Lanrevo.Image.Webp
                         // The resized overloads always use the quality scaler and have no fast
                         // option.
                         var bmp01 = webp.EncodeLossless(bmp0);
+                        bmp0.Dispose();
                         bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
                         webp.Save(bmp0, destPath, quality);
+                        bmp0.Dispose();
                     }
                     return true;
                 }
@@ -310,8 +317,8 @@ namespace Lanrevo.Image.Webp
                     quality = 100;
                 }
                 using (var webp = new WebP())
+                using (Bitmap bmp0 = new Bitmap(sourcePath))
                 {
-                    Bitmap bmp0 = new Bitmap(sourcePath);
                     webp.Save(bmp0, destPath, quality);
                 }
                 return true;
@@ -346,8 +353,10 @@ namespace Lanrevo.Image.Webp
                     {
                         Bitmap bmp0 = new Bitmap(sourcePath);
                         var bmp01 = webp.EncodeLossless(bmp0);
+                        bmp0.Dispose();
                         bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
                         webp.Save(bmp0, destPath, quality);
+                        bmp0.Dispose();
                     }
                     return true;
                 }
@@ -380,6 +389,7 @@ namespace Lanrevo.Image.Webp
                     // The same file is read again as bytes because the thumbnail methods need WebP
                     // data rather than a Bitmap.
                     var webpdata = webp.LoadByte(sourcePath);
+                    var decoded = image;
                     if (compress)
                     {
                         // The target size equals the source size, so this step converts format
@@ -391,9 +401,11 @@ namespace Lanrevo.Image.Webp
                     {
                         image = webp.GetThumbnailQuality(webpdata, image.Width, image.Height);
                     }
+                    decoded.Dispose();
                     // The decoded pixels are written through System.Drawing's JPEG encoder, so any
                     // alpha channel in the WebP is not kept in the output.
                     image.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    image.Dispose();
                 }
                 return true;
             }
@@ -435,6 +447,7 @@ namespace Lanrevo.Image.Webp
                             image = webp.GetThumbnailQuality(webpdata, width, height);
                         }
                         image.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        image.Dispose();
                     }
                     return true;
                 }
@@ -465,6 +478,7 @@ namespace Lanrevo.Image.Webp
                     // at the same size from the raw bytes.
                     var image = webp.Load(sourcePath);
                     var webpdata = webp.LoadByte(sourcePath);
+                    var decoded = image;
                     if (compress)
                     {
                         image = webp.GetThumbnailFast(webpdata, image.Width, image.Height);
@@ -473,8 +487,10 @@ namespace Lanrevo.Image.Webp
                     {
                         image = webp.GetThumbnailQuality(webpdata, image.Width, image.Height);
                     }
+                    decoded.Dispose();
                     // PNG output keeps the alpha produced by the WebP decode.
                     image.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
+                    image.Dispose();
                 }
                 return true;
             }
@@ -513,6 +529,7 @@ namespace Lanrevo.Image.Webp
                             image = webp.GetThumbnailQuality(webpdata, width, height);
                         }
                         image.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
+                        image.Dispose();
                     }
                     return true;
                 }
@@ -597,6 +614,7 @@ namespace Lanrevo.Image.Webp
                         // As in the local-file version, the resized WebP is saved at a fixed
                         // quality of 75.
                         webp.Save(bmp, destPath, 75);
+                        bmp.Dispose();
                     }
                     return true;
                 }
@@ -626,12 +644,13 @@ namespace Lanrevo.Image.Webp
                 {
                     using (var webp = new WebP())
                     {
-                        // The Bitmap is built straight from the network stream, so System.Drawing
-                        // reads and decodes the JPEG while downloading.
+                        // The Bitmap is built from the downloaded stream, which holds the whole
+                        // response, so System.Drawing decodes the JPEG after the download ends.
                         Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl));
                         // The image is encoded losslessly to WebP only so the thumbnail methods
                         // can scale it, and the JPEG is written by System.Drawing afterwards.
                         var bmp01 = webp.EncodeLossless(bmp0);
+                        bmp0.Dispose();
                         if (compress)
                         {
                             bmp0 = webp.GetThumbnailFast(bmp01, width, height);
@@ -641,6 +660,7 @@ namespace Lanrevo.Image.Webp
                             bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
                         }
                         bmp0.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        bmp0.Dispose();
                     }
                     return true;
                 }
@@ -671,10 +691,11 @@ namespace Lanrevo.Image.Webp
                 {
                     using (var webp = new WebP())
                     {
-                        // The PNG is decoded straight from the response stream, then goes through
-                        // the same lossless WebP round trip before scaling.
+                        // The PNG is decoded from the downloaded stream, then goes through the
+                        // same lossless WebP round trip before scaling.
                         Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl));
                         var bmp01 = webp.EncodeLossless(bmp0);
+                        bmp0.Dispose();
                         if (compress)
                         {
                             bmp0 = webp.GetThumbnailFast(bmp01, width, height);
@@ -684,6 +705,7 @@ namespace Lanrevo.Image.Webp
                             bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
                         }
                         bmp0.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
+                        bmp0.Dispose();
                     }
                     return true;
                 }
@@ -716,10 +738,10 @@ namespace Lanrevo.Image.Webp
                     quality = 100;
                 }
                 using (var webp = new WebP())
+                // The Bitmap comes directly from the downloaded stream. WebP encoding then
+                // happens in Save at the chosen quality.
+                using (Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl)))
                 {
-                    // The Bitmap comes directly from the downloaded stream. WebP encoding then
-                    // happens in Save at the chosen quality.
-                    Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl));
                     webp.Save(bmp0, destPath, quality);
                 }
                 return true;
@@ -748,8 +770,8 @@ namespace Lanrevo.Image.Webp
                     quality = 100;
                 }
                 using (var webp = new WebP())
+                using (Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl)))
                 {
-                    Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl));
                     webp.Save(bmp0, destPath, quality);
                 }
                 return true;
@@ -785,8 +807,10 @@ namespace Lanrevo.Image.Webp
                     {
                         Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl));
                         var bmp01 = webp.EncodeLossless(bmp0);
+                        bmp0.Dispose();
                         bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
                         webp.Save(bmp0, destPath, quality);
+                        bmp0.Dispose();
                     }
                     return true;
                 }
@@ -819,6 +843,7 @@ namespace Lanrevo.Image.Webp
                     // The downloaded bytes are decoded once for their dimensions, then reused for
                     // the same-size rescale below, so the file is not fetched twice.
                     var image = webp.Decoding(webpdata);
+                    var decoded = image;
                     if (compress)
                     {
                         image = webp.GetThumbnailFast(webpdata, image.Width, image.Height);
@@ -827,7 +852,9 @@ namespace Lanrevo.Image.Webp
                     {
                         image = webp.GetThumbnailQuality(webpdata, image.Width, image.Height);
                     }
+                    decoded.Dispose();
                     image.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    image.Dispose();
                 }
                 return true;
             }
@@ -869,6 +896,7 @@ namespace Lanrevo.Image.Webp
                             image = webp.GetThumbnailQuality(webpdata, width, height);
                         }
                         image.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        image.Dispose();
                     }
                     return true;
                 }
@@ -898,6 +926,7 @@ namespace Lanrevo.Image.Webp
                     var stream = DownloadImage(sourceUrl);
                     var webpdata = ReadByte(stream);
                     var image = webp.Decoding(webpdata);
+                    var decoded = image;
                     if (compress)
                     {
                         image = webp.GetThumbnailFast(webpdata, image.Width, image.Height);
@@ -906,7 +935,9 @@ namespace Lanrevo.Image.Webp
                     {
                         image = webp.GetThumbnailQuality(webpdata, image.Width, image.Height);
                     }
+                    decoded.Dispose();
                     image.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
+                    image.Dispose();
                 }
                 return true;
             }
@@ -948,6 +979,7 @@ namespace Lanrevo.Image.Webp
                             image = webp.GetThumbnailQuality(bytes, width, height);
                         }
                         image.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
+                        image.Dispose();
                     }
                     return true;
                 }
@@ -966,13 +998,15 @@ namespace Lanrevo.Image.Webp
         /// <returns>web文件流</returns>
         internal static Stream DownloadImage(string imageUrl)
         {
-            WebClient wc = new WebClient();
-            // The whole response is read here, so its connection is released: a response stream
-            // left open holds one of the few connections allowed per host, and later downloads
-            // wait on it until they time out. Network, DNS and HTTP errors surface here as
-            // WebClient exceptions.
-            var stream = new MemoryStream(wc.DownloadData(imageUrl));
-            return stream;
+            using (WebClient wc = new WebClient())
+            {
+                // The whole response is read here, so its connection is released: a response
+                // stream left open holds one of the few connections allowed per host, and later
+                // downloads wait on it until they time out. Network, DNS and HTTP errors surface
+                // here as WebClient exceptions.
+                var stream = new MemoryStream(wc.DownloadData(imageUrl));
+                return stream;
+            }
         }
 
         /// <summary>
