@@ -98,17 +98,17 @@ namespace Lanrevo.Image.Webp
                     {
                         // The raw file bytes are needed because the thumbnail methods decode and
                         // scale in one step from WebP data.
-                        var aa = webp.LoadByte(sourcePath);
+                        var webpdata = webp.LoadByte(sourcePath);
                         Bitmap bmp;
                         // true selects the fast scaler and false the quality scaler, matching the
                         // compress parameter's documentation.
                         if (compress)
                         {
-                            bmp = webp.GetThumbnailFast(aa, width, height);
+                            bmp = webp.GetThumbnailFast(webpdata, width, height);
                         }
                         else
                         {
-                            bmp = webp.GetThumbnailQuality(aa, width, height);
+                            bmp = webp.GetThumbnailQuality(webpdata, width, height);
                         }
                         // The resized WebP is always re-encoded at quality 75, and the caller
                         // cannot change it in this method.
@@ -147,23 +147,23 @@ namespace Lanrevo.Image.Webp
                         // exists because the thumbnail methods take WebP bytes, not a Bitmap.
                         // Lossless keeps this extra round trip from adding compression loss before
                         // scaling.
-                        Bitmap bmp0 = new Bitmap(sourcePath);
+                        Bitmap bmp = new Bitmap(sourcePath);
                         // The thumbnail calls below take WebP-encoded bytes, so the decoded source
                         // is turned into lossless WebP first.
-                        var bmp01 = webp.EncodeLossless(bmp0);
-                        bmp0.Dispose();
+                        var webpdata = webp.EncodeLossless(bmp);
+                        bmp.Dispose();
                         if (compress)
                         {
-                            bmp0 = webp.GetThumbnailFast(bmp01, width, height);
+                            bmp = webp.GetThumbnailFast(webpdata, width, height);
                         }
                         else
                         {
-                            bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
+                            bmp = webp.GetThumbnailQuality(webpdata, width, height);
                         }
                         // The scaled bitmap is written through System.Drawing, so the output
                         // really is a JPEG, not WebP bytes under a .jpg name.
-                        bmp0.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
-                        bmp0.Dispose();
+                        bmp.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        bmp.Dispose();
                     }
                     return true;
                 }
@@ -194,22 +194,22 @@ namespace Lanrevo.Image.Webp
                 {
                     using (var webp = new WebP())
                     {
-                        Bitmap bmp0 = new Bitmap(sourcePath);
+                        Bitmap bmp = new Bitmap(sourcePath);
                         // This is the same round trip as the JPEG resize: decode with
                         // System.Drawing, encode losslessly to WebP so it can be scaled, then save
                         // as PNG.
-                        var bmp01 = webp.EncodeLossless(bmp0);
-                        bmp0.Dispose();
+                        var webpdata = webp.EncodeLossless(bmp);
+                        bmp.Dispose();
                         if (compress)
                         {
-                            bmp0 = webp.GetThumbnailFast(bmp01, width, height);
+                            bmp = webp.GetThumbnailFast(webpdata, width, height);
                         }
                         else
                         {
-                            bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
+                            bmp = webp.GetThumbnailQuality(webpdata, width, height);
                         }
-                        bmp0.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
-                        bmp0.Dispose();
+                        bmp.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
+                        bmp.Dispose();
                     }
                     return true;
                 }
@@ -243,9 +243,9 @@ namespace Lanrevo.Image.Webp
                     quality = 100;
                 }
                 using (var webp = new WebP())
-                using (Bitmap bmp0 = new Bitmap(sourcePath))
+                using (Bitmap bmp = new Bitmap(sourcePath))
                 {
-                    webp.Save(bmp0, destPath, quality);
+                    webp.Save(bmp, destPath, quality);
                 }
                 return true;
             }
@@ -280,14 +280,14 @@ namespace Lanrevo.Image.Webp
                     }
                     using (var webp = new WebP())
                     {
-                        Bitmap bmp0 = new Bitmap(sourcePath);
+                        Bitmap bmp = new Bitmap(sourcePath);
                         // The resized overloads always use the quality scaler and have no fast
                         // option.
-                        var bmp01 = webp.EncodeLossless(bmp0);
-                        bmp0.Dispose();
-                        bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
-                        webp.Save(bmp0, destPath, quality);
-                        bmp0.Dispose();
+                        var webpdata = webp.EncodeLossless(bmp);
+                        bmp.Dispose();
+                        bmp = webp.GetThumbnailQuality(webpdata, width, height);
+                        webp.Save(bmp, destPath, quality);
+                        bmp.Dispose();
                     }
                     return true;
                 }
@@ -317,9 +317,9 @@ namespace Lanrevo.Image.Webp
                     quality = 100;
                 }
                 using (var webp = new WebP())
-                using (Bitmap bmp0 = new Bitmap(sourcePath))
+                using (Bitmap bmp = new Bitmap(sourcePath))
                 {
-                    webp.Save(bmp0, destPath, quality);
+                    webp.Save(bmp, destPath, quality);
                 }
                 return true;
             }
@@ -351,12 +351,12 @@ namespace Lanrevo.Image.Webp
                     }
                     using (var webp = new WebP())
                     {
-                        Bitmap bmp0 = new Bitmap(sourcePath);
-                        var bmp01 = webp.EncodeLossless(bmp0);
-                        bmp0.Dispose();
-                        bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
-                        webp.Save(bmp0, destPath, quality);
-                        bmp0.Dispose();
+                        Bitmap bmp = new Bitmap(sourcePath);
+                        var webpdata = webp.EncodeLossless(bmp);
+                        bmp.Dispose();
+                        bmp = webp.GetThumbnailQuality(webpdata, width, height);
+                        webp.Save(bmp, destPath, quality);
+                        bmp.Dispose();
                     }
                     return true;
                 }
@@ -601,15 +601,15 @@ namespace Lanrevo.Image.Webp
                         // The download is read fully into a byte array first, since the scaler
                         // works on whole WebP data rather than a stream.
                         var stream = DownloadImage(sourceUrl);
-                        var aa = ReadByte(stream);
+                        var webpdata = ReadByte(stream);
                         Bitmap bmp;
                         if (compress)
                         {
-                            bmp = webp.GetThumbnailFast(aa, width, height);
+                            bmp = webp.GetThumbnailFast(webpdata, width, height);
                         }
                         else
                         {
-                            bmp = webp.GetThumbnailQuality(aa, width, height);
+                            bmp = webp.GetThumbnailQuality(webpdata, width, height);
                         }
                         // As in the local-file version, the resized WebP is saved at a fixed
                         // quality of 75.
@@ -646,21 +646,21 @@ namespace Lanrevo.Image.Webp
                     {
                         // The Bitmap is built from the downloaded stream, which holds the whole
                         // response, so System.Drawing decodes the JPEG after the download ends.
-                        Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl));
+                        Bitmap bmp = new Bitmap(DownloadImage(sourceUrl));
                         // The image is encoded losslessly to WebP only so the thumbnail methods
                         // can scale it, and the JPEG is written by System.Drawing afterwards.
-                        var bmp01 = webp.EncodeLossless(bmp0);
-                        bmp0.Dispose();
+                        var webpdata = webp.EncodeLossless(bmp);
+                        bmp.Dispose();
                         if (compress)
                         {
-                            bmp0 = webp.GetThumbnailFast(bmp01, width, height);
+                            bmp = webp.GetThumbnailFast(webpdata, width, height);
                         }
                         else
                         {
-                            bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
+                            bmp = webp.GetThumbnailQuality(webpdata, width, height);
                         }
-                        bmp0.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
-                        bmp0.Dispose();
+                        bmp.Save(destPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        bmp.Dispose();
                     }
                     return true;
                 }
@@ -693,19 +693,19 @@ namespace Lanrevo.Image.Webp
                     {
                         // The PNG is decoded from the downloaded stream, then goes through the
                         // same lossless WebP round trip before scaling.
-                        Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl));
-                        var bmp01 = webp.EncodeLossless(bmp0);
-                        bmp0.Dispose();
+                        Bitmap bmp = new Bitmap(DownloadImage(sourceUrl));
+                        var webpdata = webp.EncodeLossless(bmp);
+                        bmp.Dispose();
                         if (compress)
                         {
-                            bmp0 = webp.GetThumbnailFast(bmp01, width, height);
+                            bmp = webp.GetThumbnailFast(webpdata, width, height);
                         }
                         else
                         {
-                            bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
+                            bmp = webp.GetThumbnailQuality(webpdata, width, height);
                         }
-                        bmp0.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
-                        bmp0.Dispose();
+                        bmp.Save(destPath, System.Drawing.Imaging.ImageFormat.Png);
+                        bmp.Dispose();
                     }
                     return true;
                 }
@@ -740,9 +740,9 @@ namespace Lanrevo.Image.Webp
                 using (var webp = new WebP())
                 // The Bitmap comes directly from the downloaded stream. WebP encoding then
                 // happens in Save at the chosen quality.
-                using (Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl)))
+                using (Bitmap bmp = new Bitmap(DownloadImage(sourceUrl)))
                 {
-                    webp.Save(bmp0, destPath, quality);
+                    webp.Save(bmp, destPath, quality);
                 }
                 return true;
             }
@@ -770,9 +770,9 @@ namespace Lanrevo.Image.Webp
                     quality = 100;
                 }
                 using (var webp = new WebP())
-                using (Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl)))
+                using (Bitmap bmp = new Bitmap(DownloadImage(sourceUrl)))
                 {
-                    webp.Save(bmp0, destPath, quality);
+                    webp.Save(bmp, destPath, quality);
                 }
                 return true;
             }
@@ -805,12 +805,12 @@ namespace Lanrevo.Image.Webp
                     }
                     using (var webp = new WebP())
                     {
-                        Bitmap bmp0 = new Bitmap(DownloadImage(sourceUrl));
-                        var bmp01 = webp.EncodeLossless(bmp0);
-                        bmp0.Dispose();
-                        bmp0 = webp.GetThumbnailQuality(bmp01, width, height);
-                        webp.Save(bmp0, destPath, quality);
-                        bmp0.Dispose();
+                        Bitmap bmp = new Bitmap(DownloadImage(sourceUrl));
+                        var webpdata = webp.EncodeLossless(bmp);
+                        bmp.Dispose();
+                        bmp = webp.GetThumbnailQuality(webpdata, width, height);
+                        webp.Save(bmp, destPath, quality);
+                        bmp.Dispose();
                     }
                     return true;
                 }
