@@ -26,8 +26,7 @@ namespace Lanrevo.Image.Webp
                     //编码成webp数组
                     byte[] datas = webp.EncodeLossy(bitmap, quality);
                     //数组转stream
-                    Stream ms = new MemoryStream(datas);
-                    return ms;
+                    return new MemoryStream(datas);
                 }
             }
             catch
@@ -557,7 +556,7 @@ namespace Lanrevo.Image.Webp
                 stream.CopyTo(memoryStream);
                 // The DLL is written to a relative path, so it lands in the process's current
                 // working directory and overwrites any file of the same name there.
-                File.WriteAllBytes(name + ".dll", memoryStream.ToArray());
+                File.WriteAllBytes(dll, memoryStream.ToArray());
             }
         }
 
@@ -574,9 +573,7 @@ namespace Lanrevo.Image.Webp
             {
                 // The whole response is buffered into memory before decoding, because the decoder
                 // takes a complete byte array.
-                var stream = DownloadImage(sourceUrl);
-                var bytes = ReadByte(stream);
-                return webp.Decoding(bytes);
+                return webp.Decoding(ReadByte(DownloadImage(sourceUrl)));
             }
         }
         /// <summary>
@@ -600,8 +597,7 @@ namespace Lanrevo.Image.Webp
                     {
                         // The download is read fully into a byte array first, since the scaler
                         // works on whole WebP data rather than a stream.
-                        var stream = DownloadImage(sourceUrl);
-                        var webpdata = ReadByte(stream);
+                        var webpdata = ReadByte(DownloadImage(sourceUrl));
                         Bitmap bmp;
                         if (compress)
                         {
@@ -838,8 +834,7 @@ namespace Lanrevo.Image.Webp
                 }
                 using (var webp = new WebP())
                 {
-                    var stream = DownloadImage(sourceUrl);
-                    var webpdata = ReadByte(stream);
+                    var webpdata = ReadByte(DownloadImage(sourceUrl));
                     // The downloaded bytes are decoded once for their dimensions, then reused for
                     // the same-size rescale below, so the file is not fetched twice.
                     var image = webp.Decoding(webpdata);
@@ -884,8 +879,7 @@ namespace Lanrevo.Image.Webp
                     {
                         // The bytes are scaled straight to the requested size without a full
                         // decode first.
-                        var stream = DownloadImage(sourceUrl);
-                        var webpdata = ReadByte(stream);
+                        var webpdata = ReadByte(DownloadImage(sourceUrl));
                         Bitmap image;
                         if (compress)
                         {
@@ -923,8 +917,7 @@ namespace Lanrevo.Image.Webp
                 }
                 using (var webp = new WebP())
                 {
-                    var stream = DownloadImage(sourceUrl);
-                    var webpdata = ReadByte(stream);
+                    var webpdata = ReadByte(DownloadImage(sourceUrl));
                     var image = webp.Decoding(webpdata);
                     var decoded = image;
                     if (compress)
@@ -967,8 +960,7 @@ namespace Lanrevo.Image.Webp
                     {
                         // The response stream is read to its end here, and the scaler works on the
                         // buffered bytes.
-                        Stream stream = DownloadImage(sourceUrl);
-                        var bytes = ReadByte(stream);
+                        var bytes = ReadByte(DownloadImage(sourceUrl));
                         Bitmap image;
                         if (compress)
                         {
@@ -1004,8 +996,7 @@ namespace Lanrevo.Image.Webp
                 // stream left open holds one of the few connections allowed per host, and later
                 // downloads wait on it until they time out. Network, DNS and HTTP errors surface
                 // here as WebClient exceptions.
-                var stream = new MemoryStream(wc.DownloadData(imageUrl));
-                return stream;
+                return new MemoryStream(wc.DownloadData(imageUrl));
             }
         }
 
