@@ -10,7 +10,7 @@ using Xunit;
 namespace Lanrevo.Image.Webp.Tests
 {
     /// <summary>
-    /// Unpacks the native library once and serves the folder Root on loopback for the URL jobs.
+    /// Unpacks the native library once and serves the folder Root on loopback for the URL calls.
     /// </summary>
     public sealed class WebServer : IDisposable
     {
