@@ -958,7 +958,7 @@ namespace Lanrevo.Image.Webp
                 {
                     using (var webp = new WebP())
                     {
-                        // The response stream is read to its end here, and the scaler works on the
+                        // The downloaded stream is read to its end here, and the scaler works on the
                         // buffered bytes.
                         var bytes = ReadByte(DownloadImage(sourceUrl));
                         Bitmap image;
